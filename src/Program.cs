@@ -211,21 +211,19 @@ namespace GarageGames.Torque.Examples.MarbleDemo
         }
 
         /// <summary>
-        /// Renders every scene object among the objects' components.
+        /// Renders every "render" scene object of the objects.
         /// </summary>
         public static void RenderScene(List<TorqueObject> objects, SceneRenderState srs)
         {
+            List<TorqueInterface> renderInterfaces = new List<TorqueInterface>();
             foreach (TorqueObject obj in objects)
             {
-                for (int i = 0; i < obj.Components.GetNumComponents(); i++)
-                {
-                    ISceneObject sceneObject = obj.Components.GetComponentByIndex(i) as ISceneObject;
-                    if (sceneObject != null)
-                    {
-                        srs.CurrentSceneObject = sceneObject;
-                        sceneObject.Render(srs);
-                    }
-                }
+                obj.Components.GetInterfaceList("render", string.Empty, renderInterfaces);
+            }
+            foreach (ValueInterface<ISceneObject> renderInterface in renderInterfaces)
+            {
+                srs.CurrentSceneObject = renderInterface.Value;
+                renderInterface.Value.Render(srs);
             }
         }
 

@@ -123,7 +123,7 @@ namespace GarageGames.Torque.Core
     public class TorqueComponentContainer
     {
         private List<TorqueComponent> _components = new List<TorqueComponent>();
-        internal Dictionary<string, TorqueInterface> _interfaces = new Dictionary<string, TorqueInterface>();
+        private List<KeyValuePair<string, TorqueInterface>> _interfaces = new List<KeyValuePair<string, TorqueInterface>>();
 
         public void AddComponent(TorqueComponent component)
         {
@@ -153,13 +153,32 @@ namespace GarageGames.Torque.Core
         }
 
         /// <summary>
-        /// The interface registered under this type and name, or null.
+        /// The first interface registered under this type and name, or null.
         /// </summary>
         public TorqueInterface GetInterface(string type, string name)
         {
-            TorqueInterface result;
-            _interfaces.TryGetValue(type + "/" + name, out result);
-            return result;
+            List<TorqueInterface> found = new List<TorqueInterface>();
+            GetInterfaceList(type, name, found);
+            return found.Count > 0 ? found[0] : null;
+        }
+
+        /// <summary>
+        /// Adds to the list every interface registered under this type and name.
+        /// </summary>
+        public void GetInterfaceList(string type, string name, List<TorqueInterface> list)
+        {
+            foreach (KeyValuePair<string, TorqueInterface> entry in _interfaces)
+            {
+                if (entry.Key == type + "/" + name)
+                {
+                    list.Add(entry.Value);
+                }
+            }
+        }
+
+        internal void _AddInterface(string type, string name, TorqueInterface iface)
+        {
+            _interfaces.Add(new KeyValuePair<string, TorqueInterface>(type + "/" + name, iface));
         }
     }
 
@@ -187,7 +206,7 @@ namespace GarageGames.Torque.Core
         public void RegisterCachedInterface(string type, string name, TorqueComponent component, TorqueInterface iface)
         {
             iface.Owner = component;
-            Components._interfaces[type + "/" + name] = iface;
+            Components._AddInterface(type, name, iface);
         }
 
         /// <summary>

@@ -43,13 +43,14 @@ namespace GarageGames.Torque.TS
     }
 
     /// <summary>
-    /// Draws the shape the program gives it, at the owner's "transform"/"render" transform.
-    /// Registering fails without that transform.
+    /// Draws the shape the program gives it, at the owner's "transform"/"render" transform, as one
+    /// of the object's "render" scene objects. Registering fails without that transform.
     /// </summary>
     public class TSRenderComponent : TorqueComponent, ISceneObject
     {
         protected ShapeInstance _shapeInstance;
         private ValueInterface<Matrix> _transformInterface;
+        private ValueInPlaceInterface<ISceneObject> _renderInterface = new ValueInPlaceInterface<ISceneObject>();
 
         public Shape Shape { get; set; }
 
@@ -57,6 +58,13 @@ namespace GarageGames.Torque.TS
         {
             base.CopyTo(obj);
             ((TSRenderComponent)obj).Shape = Shape;
+        }
+
+        protected internal override void _RegisterInterfaces(TorqueObject owner)
+        {
+            _renderInterface.Value = this;
+            owner.RegisterCachedInterface("render", string.Empty, this, _renderInterface);
+            base._RegisterInterfaces(owner);
         }
 
         protected internal override bool _OnRegister(TorqueObject owner)
