@@ -58,8 +58,12 @@ namespace GarageGames.Torque.Examples.MarbleDemo
             PrintFlags("J1 before registering the astrolabe:", shape);
             TorqueObjectDatabase.Instance.Register(astrolabe);
             PrintFlags("J1 after:", shape);
-            objects.Add(astrolabe);
+            // Turned a quarter about z, so that the noise effect's values show object space.
+            Matrix turned = Matrix.CreateRotationZ((float)Math.PI / 2);
+            turned.Translation = new Vector3(-2, -2, 1);
+            astrolabe.Components.FindComponent<T3DBodyComponent>().Transform = turned;
             objects.Add(sharing);
+            objects.Add(astrolabe);
 
             // J2, J3: the marbles move through their collision interfaces.
             for (int step = 1; step <= 8; step++)
