@@ -298,7 +298,8 @@ namespace GarageGames.Torque.Examples.MarbleDemo
 
 			GFXVertexFormat.PCTTBN[] vertArray = TorqueUtil.GetScratchArray<GFXVertexFormat.PCTTBN>(maxVerts);
 
-			for (int i = 0; i < triList.Count; i++)
+			// Triangles past what the buffer holds are left out.
+			for (int i = 0; i < triList.Count && vertCount + 3 <= _MaxVerts; i++)
 			{
 				// intersect this triangle with a moving sphere, and add the whole triangle if they meet
 				float t;

@@ -7,6 +7,7 @@ using GarageGames.Torque.LightingSystem;
 using GarageGames.Torque.Materials;
 using GarageGames.Torque.RenderManager;
 using GarageGames.Torque.SceneGraph;
+using GarageGames.Torque.T3D;
 using Xunit;
 using Assert = Xunit.Assert;
 
@@ -47,6 +48,27 @@ namespace Tests
             Assert.Equal(-2.5f, vertices[0].TextureCoordinate.Y, 3);
             Assert.Equal(0.36f, vertices[1].Color.W, 3);
             Assert.Equal(0.36f, vertices[2].Color.W, 3);
+        }
+
+        [Fact]
+        public void OverDenseGeometryTheShadowKeepsAsManyTrianglesAsTheBufferHolds()
+        {
+            // A round floor of 200 thin triangles fanned around the point under the marble.
+            StaticGeometryComponent floor = new StaticGeometryComponent();
+            floor.Points.Add(new Vector3(1, -2, 0));
+            floor.Normals.Add(new Vector3(0, 0, 1));
+            for (int i = 0; i < 200; i++)
+            {
+                floor.Points.Add(new Vector3(1 + (float)System.Math.Cos(i * System.Math.PI / 100), -2 + (float)System.Math.Sin(i * System.Math.PI / 100), 0));
+                floor.Triangles.Add(new StaticGeometryComponent.Triangle { idx0 = 0, idx1 = i + 1, idx2 = (i + 1) % 200 + 1, normalIdx = 0 });
+            }
+            TorqueObject obj = new TorqueObject();
+            obj.Components.AddComponent(floor);
+            Registered(obj);
+
+            RenderInstance ri = Assert.Single(_RenderShadows(new Vector3(1, -2, 1)));
+
+            Assert.Equal(166, ri.PrimitiveCount);
         }
 
         [Fact]
