@@ -37,7 +37,7 @@ namespace GarageGames.Torque.Examples.MarbleDemo
             List<TorqueObject> objects = new List<TorqueObject>();
             objects.Add(MakeFloor(5.0f));
             TorqueObject marble = MakeMarble(new Vector3(1, 2, 1), new Vector3(), 0.25f);
-            // J4: the second marble is a clone of the first, rolling into it along the floor.
+            // The second marble is a clone of the first, rolling into it along the floor.
             TorqueObject clone = marble.Clone();
             clone.Components.FindComponent<T3DBodyComponent>().Position = new Vector3(-1.1f, 2, 0.25f);
             clone.Components.FindComponent<T3DBodyComponent>().Velocity = new Vector3(3, 0, 0);
@@ -48,16 +48,16 @@ namespace GarageGames.Torque.Examples.MarbleDemo
                 TorqueObjectDatabase.Instance.Register(obj);
             }
             MarbleCollisionComponent cloned = clone.Components.FindComponent<MarbleCollisionComponent>();
-            Console.WriteLine("J4 clone: Radius {0}, IgnoreMarbles {1}", cloned.Radius, cloned.IgnoreMarbles);
+            Console.WriteLine("Clone: Radius {0}, IgnoreMarbles {1}", cloned.Radius, cloned.IgnoreMarbles);
 
-            // J1: an astrolabe and a second object sharing its shape.
+            // An astrolabe and a second object sharing its shape.
             Shape shape = new Shape { materialList = new[] { new Material { Name = "astrolabe" }, new Material { Name = "astrolabeRing" } } };
             TorqueObject astrolabe = MakeShapeObject(new AstrolabeComponent { Shape = shape }, new Vector3(-2, -2, 1));
             TorqueObject sharing = MakeShapeObject(new TSRenderComponent { Shape = shape }, new Vector3(2, -2, 1));
             TorqueObjectDatabase.Instance.Register(sharing);
-            PrintFlags("J1 before registering the astrolabe:", shape);
+            PrintFlags("Before registering the astrolabe:", shape);
             TorqueObjectDatabase.Instance.Register(astrolabe);
-            PrintFlags("J1 after:", shape);
+            PrintFlags("After registering the astrolabe:", shape);
             // Turned a quarter about z, so that the noise effect's values show object space.
             Matrix turned = Matrix.CreateRotationZ((float)Math.PI / 2);
             turned.Translation = new Vector3(-2, -2, 1);
@@ -65,7 +65,7 @@ namespace GarageGames.Torque.Examples.MarbleDemo
             objects.Add(sharing);
             objects.Add(astrolabe);
 
-            // J2, J3: the marbles move through their collision interfaces.
+            // The marbles move through their collision interfaces.
             for (int step = 1; step <= 8; step++)
             {
                 Console.WriteLine("step {0}", step);
@@ -84,8 +84,8 @@ namespace GarageGames.Torque.Examples.MarbleDemo
                 PrintInstance(ri);
             }
             SceneRenderer.RenderManager.RenderFrame(srs);
-            PrintEffect("J6 MarbleEffect", marbleEffect);
-            PrintEffect("J7 NoiseEffect", noiseEffect);
+            PrintEffect("MarbleEffect", marbleEffect);
+            PrintEffect("NoiseEffect", noiseEffect);
         }
 
         public static DirectionalLightInfo MakeSun()
