@@ -212,18 +212,18 @@ namespace GarageGames.Torque.Examples.MarbleDemo
         /// Runs on the marble being hit. It returns the fraction 0..1 of the other marble's move at
         /// which the two touch, or 1 for no collision.
         /// </summary>
-        protected float _FindMarbleCollisionTime(Vector3 pos0, Vector3 pos1, float dt, float themRadius)
+        protected float _FindMarbleCollisionTime(Vector3 pos0, Vector3 pos1, float dt, float otherRadius)
         {
             float t = 1.0f;
-            Vector3 cameraCenter = _worldTransformInterface.Value.Translation;
+            Vector3 center = _worldTransformInterface.Value.Translation;
             float along;
             // A capsule with both ends at the same center is a sphere whose radius is the two
             // radii added together.
-            if (Collision.IntersectSegmentCapsule(pos0, pos1, cameraCenter, cameraCenter, themRadius + _radius, out t, out along))
+            if (Collision.IntersectSegmentCapsule(pos0, pos1, center, center, otherRadius + _radius, out t, out along))
             {
                 Vector3 vec = pos1 - pos0;
                 Vector3 point = pos0 + t * vec;
-                Vector3 normal = point - cameraCenter;
+                Vector3 normal = point - center;
                 normal.Normalize();
                 // Other marble's move minus this marble's own move over dt gives the motion of one
                 // relative to the other.
@@ -238,14 +238,14 @@ namespace GarageGames.Torque.Examples.MarbleDemo
 
         protected void _AddContact(Vector3 pos, float radius, List<CollisionInfo> contacts)
         {
-            Vector3 cameraCenter = _worldTransformInterface.Value.Translation;
-            float newDist = (cameraCenter - pos).LengthSquared();
-            if (newDist <= (radius + _radius) * (radius + _radius))
+            Vector3 center = _worldTransformInterface.Value.Translation;
+            float distSquared = (center - pos).LengthSquared();
+            if (distSquared <= (radius + _radius) * (radius + _radius))
             {
-                Vector3 norm = pos - cameraCenter;
+                Vector3 norm = pos - center;
                 norm.Normalize();
                 // Contact point lies on this marble's surface, facing the other marble.
-                Vector3 point = cameraCenter + norm * _radius;
+                Vector3 point = center + norm * _radius;
                 CollisionInfo ci = new CollisionInfo();
                 ci.collider = _collisionResponseInterface;
                 ci.velocity = _velocityInterface.Value;
