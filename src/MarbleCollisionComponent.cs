@@ -39,7 +39,7 @@ namespace GarageGames.Torque.Examples.MarbleDemo
         private static T3DSceneContainerQueryData _query = new T3DSceneContainerQueryData();
         private static List<ISceneContainerObject> _queryResult = new List<ISceneContainerObject>();
 
-        private MarbleCollisionComponent.MarbleCollisionInterface _collisionInterface;
+        private MarbleCollisionInterface _collisionInterface;
 
         private CollisionResponseInterface _collisionResponseInterface;
         private ValueInterface<Vector3> _velocityInterface;
@@ -53,7 +53,7 @@ namespace GarageGames.Torque.Examples.MarbleDemo
 
         public MarbleCollisionComponent()
         {
-            _collisionInterface = new MarbleCollisionComponent.MarbleCollisionInterface();
+            _collisionInterface = new MarbleCollisionInterface();
         }
 
         public float Radius
@@ -103,7 +103,7 @@ namespace GarageGames.Torque.Examples.MarbleDemo
                 if (staticGeometry != null)
                 {
                     // don't believe in doing this sort of collision with other marbles
-                    step = (float)Math.Min(step, dt * staticGeometry.FindIntersectionTime(pos0, pos1, _radius));
+                    step = Math.Min(step, dt * staticGeometry.FindIntersectionTime(pos0, pos1, _radius));
                 }
                 else if (!_ignoreMarbles && objComponent != null && objComponent.Owner.TestObjectType(_marbleType))
                 {
@@ -111,7 +111,7 @@ namespace GarageGames.Torque.Examples.MarbleDemo
                     // Skips its own component, so a marble never collides with itself.
                     if (otherComponent != null && otherComponent != this)
                     {
-                        step = (float)Math.Min(step, dt * otherComponent._FindMarbleCollisionTime(pos0, pos1, dt, _radius));
+                        step = Math.Min(step, dt * otherComponent._FindMarbleCollisionTime(pos0, pos1, dt, _radius));
                     }
                 }
             }

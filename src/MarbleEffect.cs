@@ -136,7 +136,7 @@ namespace GarageGames.Torque.Examples.MarbleDemo
         /// <summary>
         /// The falloff of the specular color from the center to the edge.
         /// </summary>
-        public Microsoft.Xna.Framework.Vector4 SpecularColor
+        public Vector4 SpecularColor
         {
             get { return _specularColor; }
             set { _specularColor = value; }
@@ -431,7 +431,7 @@ namespace GarageGames.Torque.Examples.MarbleDemo
             }
 
             // Assert if technique wasn't set.
-            Torque.Core.Assert.Fatal(_currentTechnique != null, "doh, no technique set!");
+            Assert.Fatal(_currentTechnique != null, "doh, no technique set!");
             // Fails if the effect has no technique with this name.
             _effect.Instance.CurrentTechnique = _effect.Instance.Techniques[_currentTechnique];
         }
