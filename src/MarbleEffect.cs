@@ -385,11 +385,10 @@ namespace GarageGames.Torque.Examples.MarbleDemo
             // Modify so we don't get any of the vertex translations any more.
             // We're using the useful part of iXform.
             Matrix modXform = iObjXform;
-            Vector3 zero = new Vector3(0.0f, 0.0f, 0.0f);
 
             // Keeping only the rotation and scale of the inverse stops the object's position from
             // shifting the cube-map lookup.
-            modXform.Translation = zero;
+            modXform.Translation = Vector3.Zero;
             if (_cubeTransformParameter != null)
             {
                 _cubeTransformParameter.SetValue(modXform);

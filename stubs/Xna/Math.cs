@@ -31,6 +31,11 @@ namespace Microsoft.Xna.Framework
             Z = z;
         }
 
+        public static Vector3 Zero
+        {
+            get { return new Vector3(); }
+        }
+
         public static Vector3 operator +(Vector3 a, Vector3 b)
         {
             return new Vector3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
